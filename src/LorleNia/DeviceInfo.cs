@@ -1,7 +1,6 @@
 using System.Management;
 using Windows.Devices.WiFiDirect;
 using Windows.Foundation;
-using Windows.Networking;
 
 namespace LorleNia
 {

@@ -1,5 +1,4 @@
 using completionHandler;
-using ICSService;
 using System.Management;
 
 namespace LorleNia
@@ -39,5 +38,24 @@ namespace LorleNia
         public const int ERROR_NO_CABLE = 1021;
         public const int ERROR_INDEX = 1022;
         public const int ERROR_IP_INVALID = 1023;
+        public const int ERROR_RPCREG_NOT_AVAILABLE = 1024;
+        public const int ERROR_ADAPTER_NOT_PLUG_IN = 1025;
+
+        public const int success = ERROR_SUCCESS;
+        public const int no_privilage = ERROR_NO_ADMIN_PRIVILEGE;
+        public const int ics_cabled_not_privilage = ERROR_USER_NO_RIGHT;
+        public const int ics_status_not_enabled = ERROR_ICS_DISABLED;
+        public const int ics_init_failed = ERROR_ICS_INITIALIZE_FAIL;
+        public const int adapter_status_error = ERROR_WIFI_INITIALIZE_FAIL;
+        public const int registry_error = ERROR_SET_SSID_FAILED;
+        public const int passwd_null_or_decode_error = ERROR_SET_KEY_FAILED;
+        public const int network_condition_not_fit = ERROR_ICS_START_FAILED;
+        public const int start_hotspot_failed = ERROR_HOSTNETWORK_START_FAILED;
+        public const int stop_hotspot_failed = ERROR_HOSTNETWORK_STOP_FAILED;
+        public const int catch_stop_hotspot_exceptioin = ERROR_HOSTNETWORK_FORCESTOP_FAILED;
+        public const int hotspot_not_started = ERROR_NOHOTSPOT_RUNNING;
+        public const int cabled_error = ERROR_NO_CABLE;
+        public const int rpcreg_not_avaliable = ERROR_RPCREG_NOT_AVAILABLE;
+        public const int adapter_not_plug_in = ERROR_ADAPTER_NOT_PLUG_IN;
     }
 }

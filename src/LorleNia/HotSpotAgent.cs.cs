@@ -8,19 +8,15 @@ using System.Security.Principal;
 using System.Configuration;
 using System.Net.NetworkInformation;
 using Windows.Devices;
-using Windows.Networking;
 using Windows.Devices.WiFiDirect;
-using Windows.Security.Cryptography.Core;
 using System.Management;
 using Microsoft.Win32;
 using Windows.Foundation;
 using Windows.Security.Credentials;
-using Windows.Networking.XboxLive;
 using System.Security.Cryptography;
 using System.IO;
 using System.Reflection;
 using System.Security.AccessControl;
-using Windows.Security.ExchangeActiveSyncProvisioning;
 using System.Threading;
 using LorleNia;
 using MobileHotSpotContracts = Evritra.Modern.Contracts.MobileHotSpotContracts;
@@ -526,7 +522,7 @@ namespace LorleNia
         {
             try
             {
-                Uri pathUri = new System.Uri(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase));
+                Uri pathUri = new System.Uri(System.IO.Path.GetDirectoryName(new System.Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath));
                 ExeConfigurationFileMap configFileMap = new ExeConfigurationFileMap();
                 configFileMap.ExeConfigFilename = System.IO.Path.Combine(pathUri.LocalPath, System.Reflection.Assembly.GetExecutingAssembly().FullName.Split(',')[0] + ".dll.config");
                 Configuration config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
