@@ -12,6 +12,7 @@ namespace LorleNia
     {
         private Process _Process;
         private int _IsAvaliable;
+        private string _Reason = "";
 
         /// <summary>
         /// raised once, when the helper ends
@@ -35,21 +36,29 @@ namespace LorleNia
             catch (System.Exception ex)
             {
                 _IsAvaliable = 0;
-                LogHelper.WriteLog("RegistryListener: cannot start " + processPath + ": " + ex.Message);
+                _Reason = "cannot start " + processPath + ": " + ex.Message;
             }
         }
 
         /// <summary>
-        /// 1 while the helper runs, 0 when it could not start or has ended
+        /// 1 while the helper runs, 0 when it could not start or has ended; reading 0 logs why
         /// </summary>
         public int IsAvaliable
         {
-            get { return _IsAvaliable; }
+            get
+            {
+                if (_IsAvaliable == 0)
+                {
+                    LogHelper.WriteLog("RegistryListener: " + _Reason);
+                }
+                return _IsAvaliable;
+            }
         }
 
         private void OnExited(object sender, EventArgs e)
         {
             _IsAvaliable = 0;
+            _Reason = _Process.StartInfo.FileName + " has ended";
             ProcessDelegate handler = ProcessEvent;
             if (null != handler)
             {
