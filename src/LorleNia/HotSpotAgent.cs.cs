@@ -105,12 +105,16 @@ namespace LorleNia
                     {
                         if (y == "NetCfgInstanceId" && _NetAdapter.GetValue(y).ToString() == wirelessId)
                         {
+                            _NetAdapter.Close();
+                            NetAdapter.Close();
                             return s;
                         }
                     }
+                    _NetAdapter.Close();
                 }
                 catch { }
             }
+            NetAdapter.Close();
             return folder;
         }
         /// <summary>
@@ -833,6 +837,7 @@ namespace LorleNia
             }
             catch (System.Exception ex)
             {
+                errorCode = (int)ErrorCode.start_hotspot_failed;
                 LogHelper.WriteLog("StartHostedNetwork exception:" + ex.Message);
             }         
             return errorCode;
@@ -851,6 +856,7 @@ namespace LorleNia
             }
             catch (System.Exception ex)
             {
+                errorCode = (int)ErrorCode.catch_stop_hotspot_exceptioin;
                 LogHelper.WriteLog("StopHostedNetwork exception:" + ex.Message);
             }
             return errorCode;
@@ -887,10 +893,10 @@ namespace LorleNia
         /// </summary>
         private int Set_StartHotspot(string ssid, string passwd)
         {
-            ClearICSbyWMI();
             int errorCode = (int)ErrorCode.success;
             try
             {
+                ClearICSbyWMI();
                 _wifiPublisher.Advertisement.IsAutonomousGroupOwnerEnabled = true;
                 _wifiPublisher.Advertisement.ListenStateDiscoverability = WiFiDirectAdvertisementListenStateDiscoverability.None;
                 _wifiPublisher.Advertisement.LegacySettings.IsEnabled = true;
@@ -899,6 +905,10 @@ namespace LorleNia
                 _wifiPublisher.Advertisement.LegacySettings.Passphrase.UserName = ssid;
                 _wifiPublisher.Start();
 
+                if (null != _wfdListener)
+                {
+                    _wfdListener.ConnectionRequested -= OnConnectionRequest;
+                }
                 _wfdListener = new WiFiDirectConnectionListener();
                 _wfdListener.ConnectionRequested += OnConnectionRequest;
 
@@ -936,7 +946,9 @@ namespace LorleNia
                 }
                 catch (System.Exception ex)
                 {
+                    errorCode = (int)ErrorCode.start_hotspot_failed;
                     LogHelper.WriteLog("Start hotspot-ics : Catch exception: " + ex.Message);
+                    _wifiPublisher.Stop();
                 }
             }
             return errorCode;
