@@ -47,7 +47,7 @@ namespace ICS_CORE
                 policy.Close();
                 if (null != showSharedAccessUI && Convert.ToInt32(showSharedAccessUI) == 0)
                 {
-                    return (int)ErrorCode.ERROR_ICS_DISABLED;
+                    return ErrorCode.ERROR_ICS_DISABLED;
                 }
             }
             List<ManagementBaseObject> adapters;
@@ -58,54 +58,54 @@ namespace ICS_CORE
             catch (System.Exception ex)
             {
                 LogHelper.WriteLog("m_GetNetworkCapability exception:" + ex.Message);
-                return (int)ErrorCode.ERROR_ICS_INITIALIZE_FAIL;
+                return ErrorCode.ERROR_ICS_INITIALIZE_FAIL;
             }
             ManagementBaseObject wifi = FindAdapter(adapters, MediumWifi, false);
             if (null == wifi || GetNumber(wifi, "State") != 2)
             {
-                return (int)ErrorCode.ERROR_WIFI_INITIALIZE_FAIL;
+                return ErrorCode.ERROR_WIFI_INITIALIZE_FAIL;
             }
             if (!isStarted && null == FindAdapter(adapters, MediumEthernet, true) && null == FindAdapter(adapters, MediumWifi, true))
             {
-                return (int)ErrorCode.ERROR_NO_CABLE;
+                return ErrorCode.ERROR_NO_CABLE;
             }
-            return (int)ErrorCode.ERROR_SUCCESS;
+            return ErrorCode.ERROR_SUCCESS;
         }
 
         public int m_InitHotstedNetwork()
         {
-            return RunNetsh("wlan set hostednetwork mode=allow") ? (int)ErrorCode.ERROR_SUCCESS : (int)ErrorCode.ERROR_WIFI_INITIALIZE_FAIL;
+            return RunNetsh("wlan set hostednetwork mode=allow") ? ErrorCode.ERROR_SUCCESS : ErrorCode.ERROR_WIFI_INITIALIZE_FAIL;
         }
 
         public int m_GetHostedNetworkSupported()
         {
             if (null == FindVirtualAdapter(GetInstances(NetAdapterPath), HostedAdapter))
             {
-                return (int)ErrorCode.ERROR_HOSTNETWORK_START_FAILED;
+                return ErrorCode.ERROR_HOSTNETWORK_START_FAILED;
             }
-            return (int)ErrorCode.ERROR_SUCCESS;
+            return ErrorCode.ERROR_SUCCESS;
         }
 
         public int m_StartHostedNetwork(string ssid, string key)
         {
             if (!RunNetsh("wlan set hostednetwork ssid=\"" + ssid + "\""))
             {
-                return (int)ErrorCode.ERROR_SET_SSID_FAILED;
+                return ErrorCode.ERROR_SET_SSID_FAILED;
             }
             if (!RunNetsh("wlan set hostednetwork key=\"" + key + "\""))
             {
-                return (int)ErrorCode.ERROR_SET_KEY_FAILED;
+                return ErrorCode.ERROR_SET_KEY_FAILED;
             }
             if (!RunNetsh("wlan start hostednetwork"))
             {
-                return (int)ErrorCode.ERROR_HOSTNETWORK_START_FAILED;
+                return ErrorCode.ERROR_HOSTNETWORK_START_FAILED;
             }
-            return (int)ErrorCode.ERROR_SUCCESS;
+            return ErrorCode.ERROR_SUCCESS;
         }
 
         public int m_StopHotstedNetwork()
         {
-            return RunNetsh("wlan stop hostednetwork") ? (int)ErrorCode.ERROR_SUCCESS : (int)ErrorCode.ERROR_HOSTNETWORK_STOP_FAILED;
+            return RunNetsh("wlan stop hostednetwork") ? ErrorCode.ERROR_SUCCESS : ErrorCode.ERROR_HOSTNETWORK_STOP_FAILED;
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace ICS_CORE
                 }
                 if (null == publicAdapter)
                 {
-                    errorCode = (int)ErrorCode.ERROR_NO_CABLE;
+                    errorCode = ErrorCode.ERROR_NO_CABLE;
                     return Tuple.Create(cabledGuid, wifiGuid, privateGuid);
                 }
                 ManagementBaseObject privateAdapter = FindVirtualAdapter(adapters, HostedAdapter) ?? FindVirtualAdapter(adapters, WiFiDirectAdapter);
@@ -148,7 +148,7 @@ namespace ICS_CORE
                 ManagementObject privateConnection = FindConnection(connections, privateAdapter);
                 if (null == publicConnection || null == privateConnection)
                 {
-                    errorCode = (int)ErrorCode.ERROR_ICS_START_FAILED;
+                    errorCode = ErrorCode.ERROR_ICS_START_FAILED;
                     return Tuple.Create(cabledGuid, wifiGuid, privateGuid);
                 }
                 privateGuid = privateAdapter["InterfaceGuid"].ToString();
@@ -156,12 +156,12 @@ namespace ICS_CORE
                 publicConnection.Put();
                 privateConnection["IsIcsPrivate"] = true;
                 privateConnection.Put();
-                errorCode = (int)ErrorCode.ERROR_SUCCESS;
+                errorCode = ErrorCode.ERROR_SUCCESS;
             }
             catch (System.Exception ex)
             {
                 LogHelper.WriteLog("m_StartIcsService exception:" + ex.Message);
-                errorCode = (int)ErrorCode.ERROR_ICS_START_FAILED;
+                errorCode = ErrorCode.ERROR_ICS_START_FAILED;
             }
             return Tuple.Create(cabledGuid, wifiGuid, privateGuid);
         }
@@ -186,9 +186,9 @@ namespace ICS_CORE
             catch (System.Exception ex)
             {
                 LogHelper.WriteLog("m_StopIcsService exception:" + ex.Message);
-                return (int)ErrorCode.ERROR_ICS_INITIALIZE_FAIL;
+                return ErrorCode.ERROR_ICS_INITIALIZE_FAIL;
             }
-            return (int)ErrorCode.ERROR_SUCCESS;
+            return ErrorCode.ERROR_SUCCESS;
         }
 
         /// <summary>
@@ -217,11 +217,11 @@ namespace ICS_CORE
         {
             if (null == mac)
             {
-                throw new System.Exception("m_GetpeerIpAndNameFromMac: Errorcode: " + (int)ErrorCode.ERROR_MACADDR_NULL);
+                throw new System.Exception("m_GetpeerIpAndNameFromMac: Errorcode: " + ErrorCode.ERROR_MACADDR_NULL);
             }
             if (mac == "")
             {
-                throw new System.Exception("m_GetpeerIpAndNameFromMac: Errorcode: " + (int)ErrorCode.ERROR_MACADDR_LEN_ZERO);
+                throw new System.Exception("m_GetpeerIpAndNameFromMac: Errorcode: " + ErrorCode.ERROR_MACADDR_LEN_ZERO);
             }
             string ip = "";
             string name = "";
@@ -254,16 +254,16 @@ namespace ICS_CORE
         {
             if (null == ip)
             {
-                return (int)ErrorCode.ERROR_PEERIPADD_NULL;
+                return ErrorCode.ERROR_PEERIPADD_NULL;
             }
             if (ip == "")
             {
-                return (int)ErrorCode.ERROR_PEERIPADD_LEN_ZERO;
+                return ErrorCode.ERROR_PEERIPADD_LEN_ZERO;
             }
             IPAddress address;
             if (!IPAddress.TryParse(ip, out address))
             {
-                return (int)ErrorCode.ERROR_IP_INVALID;
+                return ErrorCode.ERROR_IP_INVALID;
             }
             try
             {
@@ -272,7 +272,7 @@ namespace ICS_CORE
                     if (ping.Send(address, 1000).Status == IPStatus.Success)
                     {
                         status = (int)StatusCode.Online;
-                        return (int)ErrorCode.ERROR_SUCCESS;
+                        return ErrorCode.ERROR_SUCCESS;
                     }
                 }
             }
@@ -281,7 +281,7 @@ namespace ICS_CORE
                 LogHelper.WriteLog("m_GetDeviceStatus exception:" + ex.Message);
             }
             status = (int)StatusCode.Offline;
-            return (int)ErrorCode.ERROR_IPRESOLVING_FAILED;
+            return ErrorCode.ERROR_IPRESOLVING_FAILED;
         }
 
         private static bool RunNetsh(string arguments)

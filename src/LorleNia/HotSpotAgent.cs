@@ -128,9 +128,9 @@ namespace LorleNia
             {
                 MobileHotSpotContracts.CapabilityResponse Ret = new MobileHotSpotContracts.CapabilityResponse();
                 MobileHotSpotContracts.Item item1 = new MobileHotSpotContracts.Item { Key = "MobileHotspotFeatureSupported", value = "false" };
-                MobileHotSpotContracts.Item item2 = new MobileHotSpotContracts.Item { Key = "ErrorCode", value = ((int)ErrorCode.no_privilage).ToString() };
-                errorDescription = GetErrorDescription((int)ErrorCode.no_privilage);
-                LogHelper.WriteLog("GetCapability: Errorcode: " + ((int)ErrorCode.no_privilage).ToString() + " description: " + errorDescription);
+                MobileHotSpotContracts.Item item2 = new MobileHotSpotContracts.Item { Key = "ErrorCode", value = ErrorCode.no_privilage.ToString() };
+                errorDescription = GetErrorDescription(ErrorCode.no_privilage);
+                LogHelper.WriteLog("GetCapability: Errorcode: " + ErrorCode.no_privilage.ToString() + " description: " + errorDescription);
                 Ret.CapabilityList = new MobileHotSpotContracts.Item[2] { item1, item2 };
                 return Ret;
             }
@@ -141,7 +141,7 @@ namespace LorleNia
                 _icsControl = new IcsControl();
             }
             int result = _icsControl.m_GetNetworkCapability(_IsHotspotStarted);
-            if (result == (int)ErrorCode.success)
+            if (result == ErrorCode.success)
             {
                 SupportStatus = "true";
             }
@@ -149,10 +149,10 @@ namespace LorleNia
             {
                 SupportStatus = "false";
             }
-            if (_RegListener.IsAvaliable == (int)ErrorCode.success)
+            if (_RegListener.IsAvaliable == ErrorCode.success)
             {
                 SupportStatus = "false";
-                result = (int)ErrorCode.rpcreg_not_avaliable;
+                result = ErrorCode.rpcreg_not_avaliable;
             }
             MobileHotSpotContracts.Item item3 = new MobileHotSpotContracts.Item { Key = "MobileHotspotFeatureSupported", value = SupportStatus };
             MobileHotSpotContracts.Item item4 = new MobileHotSpotContracts.Item { Key = "ErrorCode", value = result.ToString() };
@@ -171,8 +171,8 @@ namespace LorleNia
             string errorDescription = "";
             if (!RunAsUser.GetUserPrivilege())
             {
-                errorDescription = GetErrorDescription((int)ErrorCode.no_privilage);
-                LogHelper.WriteLog("GetHotspotSetting: Errorcode: " + ((int)ErrorCode.no_privilage).ToString() + " description: " + errorDescription);
+                errorDescription = GetErrorDescription(ErrorCode.no_privilage);
+                LogHelper.WriteLog("GetHotspotSetting: Errorcode: " + ErrorCode.no_privilage.ToString() + " description: " + errorDescription);
                 return new MobileHotSpotContracts.HotspotResponse();
             }
             MobileHotSpotContracts.HotspotResponse xmlResponse = new MobileHotSpotContracts.HotspotResponse();
@@ -237,8 +237,8 @@ namespace LorleNia
             string errorDescription = "";
             if (!RunAsUser.GetUserPrivilege())
             {
-                errorDescription = GetErrorDescription((int)ErrorCode.no_privilage);
-                LogHelper.WriteLog("SetHotspotSettings: Errorcode: " + ((int)ErrorCode.no_privilage).ToString() + " description: " + errorDescription);
+                errorDescription = GetErrorDescription(ErrorCode.no_privilage);
+                LogHelper.WriteLog("SetHotspotSettings: Errorcode: " + ErrorCode.no_privilage.ToString() + " description: " + errorDescription);
                 return new MobileHotSpotContracts.HotspotResponse();
             }
             MobileHotSpotContracts.HotspotResponse xmlResponse = new MobileHotSpotContracts.HotspotResponse();
@@ -305,8 +305,8 @@ namespace LorleNia
             string errorDescription = "";
             if (!RunAsUser.GetUserPrivilege())
             {
-                errorDescription = GetErrorDescription((int)ErrorCode.no_privilage);
-                LogHelper.WriteLog("GetKey: Errorcode: " + ((int)ErrorCode.no_privilage).ToString() + " description: " + errorDescription);
+                errorDescription = GetErrorDescription(ErrorCode.no_privilage);
+                LogHelper.WriteLog("GetKey: Errorcode: " + ErrorCode.no_privilage.ToString() + " description: " + errorDescription);
                 return new MobileHotSpotContracts.HotspotResponse();
             }
             CspParameters cspParams = new CspParameters {
@@ -327,8 +327,8 @@ namespace LorleNia
             string errorDescription = "";
             if (!RunAsUser.GetUserPrivilege())
             {
-                errorDescription = GetErrorDescription((int)ErrorCode.no_privilage);
-                LogHelper.WriteLog("StartandStopHotspot: Errorcode: " + ((int)ErrorCode.no_privilage).ToString() + " description: " + errorDescription);
+                errorDescription = GetErrorDescription(ErrorCode.no_privilage);
+                LogHelper.WriteLog("StartandStopHotspot: Errorcode: " + ErrorCode.no_privilage.ToString() + " description: " + errorDescription);
                 return new MobileHotSpotContracts.HotspotResponse();
             }            
             MobileHotSpotContracts.HotspotResponse xmlResponse = new MobileHotSpotContracts.HotspotResponse();
@@ -406,7 +406,7 @@ namespace LorleNia
                     {
                         if (!ResetVirtualAdapter())
                         {
-                            errorCode = (int)ErrorCode.adapter_not_plug_in;
+                            errorCode = ErrorCode.adapter_not_plug_in;
                         }
                         else
                         {
@@ -425,15 +425,15 @@ namespace LorleNia
                             }
                             else if (_Ssid == "")
                             {
-                                errorCode = (int)ErrorCode.registry_error;
+                                errorCode = ErrorCode.registry_error;
                             }
                             else
                             {
-                                errorCode = (int)ErrorCode.passwd_null_or_decode_error;
+                                errorCode = ErrorCode.passwd_null_or_decode_error;
                             }
                             errorDescription = GetErrorDescription(errorCode);
                             LogHelper.WriteLog("StartandStopHotspot: Errorcode " + errorCode.ToString() + " description: " + errorDescription);
-                            if (errorCode == (int)ErrorCode.success)
+                            if (errorCode == ErrorCode.success)
                             {
                                 _IsHotspotStarted = true;
                                 if (!_IsHostedNetworkSupported)
@@ -462,7 +462,7 @@ namespace LorleNia
                     }
                     else
                     {
-                        errorCode = (int)ErrorCode.success;
+                        errorCode = ErrorCode.success;
                         SetInfoInRegistry();
                     }
                 }
@@ -488,7 +488,7 @@ namespace LorleNia
                     }
                     else
                     {
-                        errorCode = (int)ErrorCode.hotspot_not_started;
+                        errorCode = ErrorCode.hotspot_not_started;
                     }
                     errorDescription = GetErrorDescription(errorCode);
                     LogHelper.WriteLog("StartandStopHotspot: Errorcode " + errorCode.ToString() + " description: " + errorDescription);
@@ -497,7 +497,7 @@ namespace LorleNia
                     _Passwd = "";
                 }
                 MobileHotSpotContracts.Item item1 = null;
-                if (errorCode == (int)ErrorCode.success)
+                if (errorCode == ErrorCode.success)
                 {
                     item1 = new MobileHotSpotContracts.Item { Key = "ActionResult", value = "true" };
                 }
@@ -551,23 +551,23 @@ namespace LorleNia
             string errorDescription = "";
             switch (errorCode)
             {
-                case (int)ErrorCode.success: errorDescription = "Successful."; break;
-                case (int)ErrorCode.no_privilage: errorDescription = "Agent: Current user has no admin privilege."; break;
-                case (int)ErrorCode.ics_init_failed: errorDescription = "ICS init: Failed to initialize ICS."; break;
+                case ErrorCode.success: errorDescription = "Successful."; break;
+                case ErrorCode.no_privilage: errorDescription = "Agent: Current user has no admin privilege."; break;
+                case ErrorCode.ics_init_failed: errorDescription = "ICS init: Failed to initialize ICS."; break;
 
-                case (int)ErrorCode.adapter_status_error: errorDescription = "ICS get adapter status: Wifi adapter is disabled or not running."; break;
-                case (int)ErrorCode.cabled_error: errorDescription = "ICS get adapter status: cabled network isn't connected"; break;
-                case (int)ErrorCode.registry_error: errorDescription = "Agent start hotspot :registry value is null."; break;
-                case (int)ErrorCode.passwd_null_or_decode_error: errorDescription = "Agent start hotspot :decrypt passwd failed or registry value is null."; break;
-                case (int)ErrorCode.network_condition_not_fit: errorDescription = "ICS start ics: network condition are not fitted"; break;
+                case ErrorCode.adapter_status_error: errorDescription = "ICS get adapter status: Wifi adapter is disabled or not running."; break;
+                case ErrorCode.cabled_error: errorDescription = "ICS get adapter status: cabled network isn't connected"; break;
+                case ErrorCode.registry_error: errorDescription = "Agent start hotspot :registry value is null."; break;
+                case ErrorCode.passwd_null_or_decode_error: errorDescription = "Agent start hotspot :decrypt passwd failed or registry value is null."; break;
+                case ErrorCode.network_condition_not_fit: errorDescription = "ICS start ics: network condition are not fitted"; break;
 
-                case (int)ErrorCode.start_hotspot_failed: errorDescription = "WifiDirect Start failed or Enable ICS failed"; break;
-                case (int)ErrorCode.stop_hotspot_failed: errorDescription = "Agent stop hotspot: stop hotspot failed"; break;
-                case (int)ErrorCode.catch_stop_hotspot_exceptioin: errorDescription = "Agent stop hotspot: catch exception"; break;
-                case (int)ErrorCode.hotspot_not_started: errorDescription = "Agent stop hotspot: no hotspot is running"; break;
-                case (int)ErrorCode.ics_cabled_not_privilage: errorDescription = "ICS init: The application is not running with Admin privilege, user will not have access to ICS controls."; break;
+                case ErrorCode.start_hotspot_failed: errorDescription = "WifiDirect Start failed or Enable ICS failed"; break;
+                case ErrorCode.stop_hotspot_failed: errorDescription = "Agent stop hotspot: stop hotspot failed"; break;
+                case ErrorCode.catch_stop_hotspot_exceptioin: errorDescription = "Agent stop hotspot: catch exception"; break;
+                case ErrorCode.hotspot_not_started: errorDescription = "Agent stop hotspot: no hotspot is running"; break;
+                case ErrorCode.ics_cabled_not_privilage: errorDescription = "ICS init: The application is not running with Admin privilege, user will not have access to ICS controls."; break;
 
-                case (int)ErrorCode.ics_status_not_enabled: errorDescription = "ICS init: is disabled by domain administrator, user will not have access to ICS controls."; break;
+                case ErrorCode.ics_status_not_enabled: errorDescription = "ICS init: is disabled by domain administrator, user will not have access to ICS controls."; break;
                 case 1010: case 1011: case 1012: case 1013: case 1014: case 1015: case 1017: case 1018: case 1020: case 1022: case 1023: break;
                 default: errorDescription = "Unkown Error"; break;
             }
@@ -795,7 +795,7 @@ namespace LorleNia
                 {
                     _icsControl = new IcsControl();
                 }
-                if (_icsControl.m_GetHostedNetworkSupported() != (int)ErrorCode.success)
+                if (_icsControl.m_GetHostedNetworkSupported() != ErrorCode.success)
                 {
                     return false;
                 }
@@ -813,7 +813,7 @@ namespace LorleNia
         /// <returns>error code</returns>
         private int Set_StartHostedNetwork(string ssid, string passwd)
         {
-            int errorCode = (int)ErrorCode.success;
+            int errorCode = ErrorCode.success;
             try
             {
                 ClearICSbyWMI();
@@ -822,13 +822,13 @@ namespace LorleNia
                     _icsControl = new IcsControl();
                 }
                 errorCode = _icsControl.m_StartHostedNetwork(ssid, passwd);
-                if (errorCode == (int)ErrorCode.success)
+                if (errorCode == ErrorCode.success)
                 {
                     Tuple<string, string, string> output = _icsControl.m_StartIcsService(ref errorCode, ref _IsCabled);
                     _CabledGuid = output.Item1;
                     _WifiGuid = output.Item2;
                     _InterfaceGuid = output.Item3;
-                    if (errorCode != (int)ErrorCode.success)
+                    if (errorCode != ErrorCode.success)
                     {
                         _icsControl.m_StopHotstedNetwork();
                     }
@@ -837,14 +837,14 @@ namespace LorleNia
             }
             catch (System.Exception ex)
             {
-                errorCode = (int)ErrorCode.start_hotspot_failed;
+                errorCode = ErrorCode.start_hotspot_failed;
                 LogHelper.WriteLog("StartHostedNetwork exception:" + ex.Message);
             }         
             return errorCode;
         }
         private int Set_StopHostedNetwork()
         {
-            int errorCode = (int)ErrorCode.success;
+            int errorCode = ErrorCode.success;
             try
             {
                 if (null == _icsControl)
@@ -856,7 +856,7 @@ namespace LorleNia
             }
             catch (System.Exception ex)
             {
-                errorCode = (int)ErrorCode.catch_stop_hotspot_exceptioin;
+                errorCode = ErrorCode.catch_stop_hotspot_exceptioin;
                 LogHelper.WriteLog("StopHostedNetwork exception:" + ex.Message);
             }
             return errorCode;
@@ -893,7 +893,7 @@ namespace LorleNia
         /// </summary>
         private int Set_StartHotspot(string ssid, string passwd)
         {
-            int errorCode = (int)ErrorCode.success;
+            int errorCode = ErrorCode.success;
             try
             {
                 ClearICSbyWMI();
@@ -916,18 +916,18 @@ namespace LorleNia
                 string tempStatus = (publisherStatus).ToString();
                 if (tempStatus != "Started")
                 {
-                    errorCode = (int)ErrorCode.start_hotspot_failed;
+                    errorCode = ErrorCode.start_hotspot_failed;
                     LogHelper.WriteLog("StartandStopHotspot: WIFIDirect Start Failed");
                     ResetPublisher();
                 }
             }
             catch (System.Exception ex)
             {
-                errorCode = (int)ErrorCode.start_hotspot_failed;
+                errorCode = ErrorCode.start_hotspot_failed;
                 LogHelper.WriteLog("Start hotspot : Catch exception: " + ex.Message);
                 ResetPublisher();
             }
-            if (errorCode == (int)ErrorCode.success)
+            if (errorCode == ErrorCode.success)
             {
                 try
                 {
@@ -939,14 +939,14 @@ namespace LorleNia
                     _CabledGuid = output.Item1;
                     _WifiGuid = output.Item2;
                     _InterfaceGuid = output.Item3;
-                    if (errorCode != (int)ErrorCode.success)
+                    if (errorCode != ErrorCode.success)
                     {
                         _wifiPublisher.Stop();
                     }
                 }
                 catch (System.Exception ex)
                 {
-                    errorCode = (int)ErrorCode.start_hotspot_failed;
+                    errorCode = ErrorCode.start_hotspot_failed;
                     LogHelper.WriteLog("Start hotspot-ics : Catch exception: " + ex.Message);
                     _wifiPublisher.Stop();
                 }
@@ -959,7 +959,7 @@ namespace LorleNia
         /// </summary>
         private int Set_StopHotspot()
         {
-            int errorCode = (int)ErrorCode.success;
+            int errorCode = ErrorCode.success;
             try
             {
                 if (null == _icsControl)
@@ -979,13 +979,13 @@ namespace LorleNia
 
                         if (tempStatus != "Stopped")
                         {
-                            errorCode = (int)ErrorCode.stop_hotspot_failed;                          
+                            errorCode = ErrorCode.stop_hotspot_failed;                          
                             ResetPublisher();
                         }
                     }
                     else
                     {
-                        errorCode = (int)ErrorCode.hotspot_not_started;
+                        errorCode = ErrorCode.hotspot_not_started;
                         ResetPublisher();
                     }
                 }
@@ -993,7 +993,7 @@ namespace LorleNia
             }
             catch (System.Exception ex)
             {
-                errorCode = (int)ErrorCode.catch_stop_hotspot_exceptioin;
+                errorCode = ErrorCode.catch_stop_hotspot_exceptioin;
                 LogHelper.WriteLog("Stop hotspot: catch exception: " + ex.Message);
                 ResetPublisher();
             }
@@ -1198,7 +1198,7 @@ namespace LorleNia
                                 deviceStatus = item.peerStatus;
                                 int returnCode = _icsControl.m_GetDeviceStatus(item.peerIP, ref deviceStatus);
                                 item.peerStatus = deviceStatus;
-                                if (returnCode != (int)ErrorCode.success)
+                                if (returnCode != ErrorCode.success)
                                 {
                                     if (_IsHotspotStarted == false)
                                     {
