@@ -568,7 +568,10 @@ namespace LorleNia
                 case ErrorCode.ics_cabled_not_privilage: errorDescription = "ICS init: The application is not running with Admin privilege, user will not have access to ICS controls."; break;
 
                 case ErrorCode.ics_status_not_enabled: errorDescription = "ICS init: is disabled by domain administrator, user will not have access to ICS controls."; break;
-                case 1010: case 1011: case 1012: case 1013: case 1014: case 1015: case 1017: case 1018: case 1020: case 1022: case 1023: break;
+                case ErrorCode.ERROR_GETPEERLIST_FAILED: case ErrorCode.ERROR_IPRESOLVING_FAILED: case ErrorCode.ERROR_PEERIPADD_NULL:
+                case ErrorCode.ERROR_PEERIPADD_LEN_ZERO: case ErrorCode.ERROR_WSA_STARTUP: case ErrorCode.ERROR_GETNAMEINFO_FAILED:
+                case ErrorCode.ERROR_MACADDR_NULL: case ErrorCode.ERROR_MACADDR_LEN_ZERO: case ErrorCode.ERROR_HOTSPOT_ALREADY_RUNNING:
+                case ErrorCode.ERROR_INDEX: case ErrorCode.ERROR_IP_INVALID: break;
                 default: errorDescription = "Unkown Error"; break;
             }
             return errorDescription;
