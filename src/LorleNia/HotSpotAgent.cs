@@ -87,7 +87,6 @@ namespace LorleNia
         /// <returns>the num of Folder, it may 0001,0002,......</returns>
         public string GetFolderNum()
         {
-            string folder = "";
             if (null == _icsControl)
             {
                 _icsControl = new IcsControl();
@@ -115,7 +114,7 @@ namespace LorleNia
                 catch { }
             }
             NetAdapter.Close();
-            return folder;
+            return "";
         }
         /// <summary>
         /// get the capability of the Evritra hotspot
@@ -516,7 +515,6 @@ namespace LorleNia
         /// </summary>
         private void ResetPublisher()
         {
-            _wifiPublisher = null;
             _wifiPublisher = new WiFiDirectAdvertisementPublisher();
         }
         /// <summary>
@@ -526,13 +524,13 @@ namespace LorleNia
         {
             try
             {
-                Uri pathUri = new System.Uri(System.IO.Path.GetDirectoryName(new System.Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath));
+                string folder = System.IO.Path.GetDirectoryName(new System.Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
                 ExeConfigurationFileMap configFileMap = new ExeConfigurationFileMap();
-                configFileMap.ExeConfigFilename = System.IO.Path.Combine(pathUri.LocalPath, System.Reflection.Assembly.GetExecutingAssembly().FullName.Split(',')[0] + ".dll.config");
+                configFileMap.ExeConfigFilename = System.IO.Path.Combine(folder, System.Reflection.Assembly.GetExecutingAssembly().FullName.Split(',')[0] + ".dll.config");
                 Configuration config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
                 if (config.HasFile)
                 {
-                    LogHelper.isWriteLog = (((AppSettingsSection)config.GetSection("appSettings")).Settings["WriteLog"].Value.ToUpper() == "YES") ? true : false;
+                    LogHelper.isWriteLog = ((AppSettingsSection)config.GetSection("appSettings")).Settings["WriteLog"].Value.ToUpper() == "YES";
                 }
             }
             catch (System.Exception ex)
@@ -727,8 +725,7 @@ namespace LorleNia
         /// <returns>name+IP</returns>
         private string UnpackInfo(string info)
         {
-            string name = "";
-            name = info.Remove(0, 9);
+            string name = info.Remove(0, 9);
             name = name.Substring(0, name.Length - 15);
             return name;
         }
@@ -915,9 +912,7 @@ namespace LorleNia
                 _wfdListener = new WiFiDirectConnectionListener();
                 _wfdListener.ConnectionRequested += OnConnectionRequest;
 
-                var publisherStatus = _wifiPublisher.Status;
-                string tempStatus = (publisherStatus).ToString();
-                if (tempStatus != "Started")
+                if (_wifiPublisher.Status.ToString() != "Started")
                 {
                     errorCode = ErrorCode.start_hotspot_failed;
                     LogHelper.WriteLog("StartandStopHotspot: WIFIDirect Start Failed");
@@ -976,11 +971,7 @@ namespace LorleNia
                     if ("Started" == _wifiPublisher.Status.ToString())
                     {
                         _wifiPublisher.Stop();
-
-                        var publisherStatus = _wifiPublisher.Status;
-                        string tempStatus = (publisherStatus).ToString();
-
-                        if (tempStatus != "Stopped")
+                        if (_wifiPublisher.Status.ToString() != "Stopped")
                         {
                             errorCode = ErrorCode.stop_hotspot_failed;                          
                             ResetPublisher();
@@ -1111,7 +1102,7 @@ namespace LorleNia
                 }
                 else
                 {
-                    status = (obj.ToString().ToLower() == "true") ? true : false;
+                    status = obj.ToString().ToLower() == "true";
                 }
                 obj = rKey.GetValue("IsSleepboxChecked");
                 if (obj == null)
@@ -1120,7 +1111,7 @@ namespace LorleNia
                 }
                 else
                 {
-                    preventSleep = (obj.ToString().ToLower() == "true") ? true : false;
+                    preventSleep = obj.ToString().ToLower() == "true";
                 }
                 rKey.Close();
             }
