@@ -98,18 +98,18 @@ namespace LorleNia
             {
                 try
                 {
-                    RegistryKey _NetAdapter = NetAdapter.OpenSubKey(s);
-                    string[] keynames = _NetAdapter.GetValueNames();
+                    RegistryKey adapterKey = NetAdapter.OpenSubKey(s);
+                    string[] keynames = adapterKey.GetValueNames();
                     foreach (string y in keynames)
                     {
-                        if (y == "NetCfgInstanceId" && _NetAdapter.GetValue(y).ToString() == wirelessId)
+                        if (y == "NetCfgInstanceId" && adapterKey.GetValue(y).ToString() == wirelessId)
                         {
-                            _NetAdapter.Close();
+                            adapterKey.Close();
                             NetAdapter.Close();
                             return s;
                         }
                     }
-                    _NetAdapter.Close();
+                    adapterKey.Close();
                 }
                 catch { }
             }
@@ -335,7 +335,7 @@ namespace LorleNia
             string IsRemember = "";
             string IsPreventSleep = "";
             int errorCode = 0;
-            string text = "";
+            string encryptedKey = "";
             if (requestXml != null)
             {
                 foreach (MobileHotSpotContracts.Item item in requestXml.HotspotSetting)
@@ -352,7 +352,7 @@ namespace LorleNia
                             HotspotStart = item.value;
                             break;
                         case "PublicKey":
-                            text = item.value;
+                            encryptedKey = item.value;
                             break;
                         case "Remember":
                             IsRemember = item.value;
@@ -375,7 +375,7 @@ namespace LorleNia
                 else
                 {
                     //encrypt the password send from ui,which user input in ui
-                    pwd = Decrypt(_Passwd, text);
+                    pwd = Decrypt(_Passwd, encryptedKey);
                     if (pwd != "")
                     {
                         _Passwd = Encryption.Encrypt(Encryption.KeyType.MachineKey, pwd, null, null);
@@ -647,15 +647,15 @@ namespace LorleNia
                 if (_IsHotspotStarted)
                 {
                     NetworkInterface[] NICs = NetworkInterface.GetAllNetworkInterfaces();
-                    bool flag = true;
-                    bool flag2 = true;
+                    bool interfaceDown = true;
+                    bool adapterMissing = true;
                     foreach (NetworkInterface n in NICs)
                     {
                         if (_IsCabled == 1)
                         {
                             if (n.Id == _CabledGuid)
                             {
-                                flag2 = false;
+                                adapterMissing = false;
                                 if (n.OperationalStatus != OperationalStatus.Up)
                                 {
                                     ForceStopHotspot();
@@ -669,7 +669,7 @@ namespace LorleNia
                         {
                             if (n.Id == _WifiGuid)
                             {
-                                flag2 = false;
+                                adapterMissing = false;
                                 if (n.OperationalStatus != OperationalStatus.Up)
                                 {
                                     ForceStopHotspot();
@@ -680,10 +680,10 @@ namespace LorleNia
                         }
                         if (n.Id == _InterfaceGuid && n.OperationalStatus == OperationalStatus.Up)
                         {
-                            flag = false;
+                            interfaceDown = false;
                         }
                     }
-                    if (flag || flag2)
+                    if (interfaceDown || adapterMissing)
                     {
                         ForceStopHotspot();
                         LogHelper.WriteLog("MonitorNetwork: ForceStopHotspot, Interface be killed");
@@ -1143,15 +1143,15 @@ namespace LorleNia
                                 if (item.peerIP != "")
                                 {
                                     _RollbackList.Remove(item);
-                                    int flag = 0;
+                                    int listed = 0;
                                     for (int j = 0; j < _DeviceList.Count; j++)
                                     {
                                         if (_DeviceList[j].peerMac == item.peerMac)
                                         {
-                                            flag = 1;
+                                            listed = 1;
                                         }
                                     }
-                                    if (flag == 0)
+                                    if (listed == 0)
                                     {
                                         _DeviceList.Add(item);
                                     }
@@ -1179,7 +1179,7 @@ namespace LorleNia
                 while (_IsHotspotStarted)
                 {
                     int count = _DeviceList.Count;
-                    int flag;
+                    int listed;
                     int deviceStatus;
                     if (count > 0)
                     {
@@ -1198,18 +1198,18 @@ namespace LorleNia
                                     {
                                         return;
                                     }
-                                    flag = 0;
+                                    listed = 0;
                                     for (int j = 0; j < _RollbackList.Count; j++)
                                     {
                                         if (_RollbackList[j].peerMac == item.peerMac)
                                         {
-                                            flag = 1;
+                                            listed = 1;
                                         }
                                     }
                                     lock (_Locker)
                                     {
                                         _DeviceList.Remove(item);
-                                        if (flag == 0)
+                                        if (listed == 0)
                                         {
                                             _RollbackList.Add(item);
                                         }
@@ -1224,18 +1224,18 @@ namespace LorleNia
                                     {
                                         return;
                                     }
-                                    flag = 0;
+                                    listed = 0;
                                     for (int j = 0; j < _RollbackList.Count; j++)
                                     {
                                         if (_RollbackList[j].peerMac == item.peerMac)
                                         {
-                                            flag = 1;
+                                            listed = 1;
                                         }
                                     }
                                     lock (_Locker)
                                     {
                                         _DeviceList.Remove(item);
-                                        if (flag == 0)
+                                        if (listed == 0)
                                         {
                                             _RollbackList.Add(item);
                                         }
@@ -1279,9 +1279,9 @@ namespace LorleNia
                 aesKey.Key = byte_key;
                 byte[] arrayIVByte = new byte[16];
                 aesKey.IV = arrayIVByte;
-                ICryptoTransform bytes_Decrypt = aesKey.CreateDecryptor();
+                ICryptoTransform decryptor = aesKey.CreateDecryptor();
                 MemoryStream memoryStream_Decrypt = new MemoryStream();
-                CryptoStream cryptoStream_Decrypt = new CryptoStream(memoryStream_Decrypt, bytes_Decrypt, CryptoStreamMode.Write);
+                CryptoStream cryptoStream_Decrypt = new CryptoStream(memoryStream_Decrypt, decryptor, CryptoStreamMode.Write);
                 cryptoStream_Decrypt.Write(byte_cipherText, 0, byte_cipherText.Length);
                 cryptoStream_Decrypt.Close();
                 byte[] decryptByte = memoryStream_Decrypt.ToArray();
