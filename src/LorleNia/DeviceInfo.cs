@@ -1,7 +1,3 @@
-using System.Management;
-using Windows.Devices.WiFiDirect;
-using Windows.Foundation;
-
 namespace LorleNia
 {
     /// <summary>

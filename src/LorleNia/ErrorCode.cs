@@ -1,10 +1,7 @@
-using completionHandler;
-using System.Management;
-
 namespace LorleNia
 {
     /// <summary>
-    /// Zero means success; every failure code runs one apart from 1000 to 1023, with no gaps, so
+    /// Zero means success; every failure code runs one apart from 1000 to 1025, with no gaps, so
     /// each new code should take the next free number.
     /// </summary>
     internal class ErrorCode

@@ -1,24 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Text;
-using System.Net.Sockets;
 using ICS_CORE;
-using System.Security.Principal;
 using System.Configuration;
 using System.Net.NetworkInformation;
-using Windows.Devices;
 using Windows.Devices.WiFiDirect;
 using System.Management;
 using Microsoft.Win32;
-using Windows.Foundation;
-using Windows.Security.Credentials;
 using System.Security.Cryptography;
 using System.IO;
-using System.Reflection;
-using System.Security.AccessControl;
 using System.Threading;
-using LorleNia;
 using MobileHotSpotContracts = Evritra.Modern.Contracts.MobileHotSpotContracts;
 namespace LorleNia
 {
